@@ -310,6 +310,9 @@ namespace UnityEngineGUIPatch {
         }
 
         public static void LabelA(object position, string text, object style) {
+            var gui = position.GetType().Assembly.GetType("UnityEngine.GUI");
+            var label = gui.GetMethod("Label", new[] { position.GetType(), typeof(string), style.GetType() });
+            label.Invoke(null, new[] { position, text, style });
         }
 
         public static void LabelX(object position, string text, object style) {

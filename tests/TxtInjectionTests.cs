@@ -1,0 +1,80 @@
+namespace UnityEngineGUIPatch.Tests {
+    using System;
+    using System.IO;
+    using UnityEngine;
+    using Xunit;
+
+    // TxtInjection keeps its state in static fields and reads strmap.txt on its first call, so all
+    // of its tests share one game folder, set up once before any of them runs.
+    public class TxtInjectionTests {
+        private static readonly Font Courier;
+
+        static TxtInjectionTests() {
+            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Environment.CurrentDirectory = dir;
+            File.WriteAllLines(Environment.CurrentDirectory + "\\strmap.txt", new[] {
+                "DOREGEX",
+                "Start Game|Spiel starten",
+                "Two|Bars|Here",
+                "Iron|Eisen",
+                "Apple|Apfel",
+                "(?<key>Level \\d+)|pass",
+                "(?<key>\\w+) Sword|key",
+                "Buy (?<key>\\w+) for (?<value1>\\d+)|Kaufe key fuer value1",
+                "(?<key>Level)|Stufe",
+            });
+            new Font("Arial");
+            Courier = new Font("Courier");
+        }
+
+        private static string Draw(string text, GUIStyle style = null, bool keepFont = false) {
+            style = style ?? new GUIStyle { font = Courier };
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try {
+                if (keepFont) {
+                    TxtInjection.LabelX(new Rect(1, 2, 3, 4), text, style);
+                } else {
+                    TxtInjection.Label(new Rect(1, 2, 3, 4), text, style);
+                }
+            } finally {
+                Console.SetOut(console);
+            }
+
+            return output.ToString().TrimEnd('\n');
+        }
+
+        [Fact]
+        public void LabelDrawsTranslationInArialAndLabelXKeepsTheFont() {
+            var style = new GUIStyle { font = Courier };
+            Assert.Equal("(1, 2, 3, 4) [Arial] Spiel starten", Draw("Start Game", style));
+            Assert.Equal("Arial", style.font.name);
+
+            var kept = new GUIStyle { font = Courier };
+            Assert.Equal("(1, 2, 3, 4) [Courier] Spiel starten", Draw("Start Game", kept, true));
+            Assert.Equal("Courier", kept.font.name);
+        }
+
+        [Fact]
+        public void TextWithoutLatinLettersAndMalformedLinesAreLeftAlone() {
+            Assert.EndsWith("] ", Draw(""));
+            Assert.EndsWith("] 12 34", Draw("12 34"));
+            Assert.EndsWith("] Two", Draw("Two"));
+        }
+
+        [Fact]
+        public void PatternRulesRewriteText() {
+            Assert.EndsWith("] Level 5", Draw("Level 5"));
+            Assert.EndsWith("] Stufe 5 reached", Draw("Level 5 reached"));
+            Assert.EndsWith("] Eisen Sword", Draw("Iron Sword"));
+            Assert.EndsWith("] Kaufe Apfel fuer 10", Draw("Buy Apple for 10"));
+        }
+
+        [Fact]
+        public void ExitGameShowsTheCounters() {
+            Assert.Matches(@"\] Exit Game\[\d+\]\[\d+\]\[4\]\[\d+\]\[\d+\]$", Draw("Exit Game"));
+        }
+    }
+}
