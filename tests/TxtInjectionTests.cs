@@ -1,6 +1,7 @@
 namespace UnityEngineGUIPatch.Tests {
     using System;
     using System.IO;
+    using System.Threading;
     using UnityEngine;
     using Xunit;
 
@@ -8,12 +9,17 @@ namespace UnityEngineGUIPatch.Tests {
     // of its tests share one game folder, set up once before any of them runs.
     public class TxtInjectionTests {
         private static readonly Font Courier;
+        private static readonly string StrMap;
 
         static TxtInjectionTests() {
             var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Environment.CurrentDirectory = dir;
-            File.WriteAllLines(Environment.CurrentDirectory + "\\strmap.txt", new[] {
+            File.Copy(System.IO.Path.Combine(AppContext.BaseDirectory, "TranslateApp.exe"),
+                      Environment.CurrentDirectory + "\\TranslateApp.exe");
+            StrMap = Environment.CurrentDirectory + "\\strmap.txt";
+            File.WriteAllLines(StrMap, new[] {
+                "NEW",
                 "DOREGEX",
                 "Start Game|Spiel starten",
                 "Two|Bars|Here",
@@ -61,6 +67,7 @@ namespace UnityEngineGUIPatch.Tests {
         public void TextWithoutLatinLettersAndMalformedLinesAreLeftAlone() {
             Assert.EndsWith("] ", Draw(""));
             Assert.EndsWith("] 12 34", Draw("12 34"));
+            Assert.DoesNotContain("12 34|12 34", File.ReadAllLines(StrMap));
             Assert.EndsWith("] Two", Draw("Two"));
         }
 
@@ -70,6 +77,30 @@ namespace UnityEngineGUIPatch.Tests {
             Assert.EndsWith("] Stufe 5 reached", Draw("Level 5 reached"));
             Assert.EndsWith("] Eisen Sword", Draw("Iron Sword"));
             Assert.EndsWith("] Kaufe Apfel fuer 10", Draw("Buy Apple for 10"));
+        }
+
+        [Fact]
+        public void NewTextIsRecordedOnceWithTheHelpersSuggestion() {
+            Draw("Brand new text");
+            Draw("Brand new text");
+            Draw("Hello 世界");
+            Draw("say \"hi\"\\");
+            Draw("Wooden Sword");
+
+            var lines = File.ReadAllLines(StrMap);
+            Assert.Single(lines, "Brand new text|Brand new text");
+            Assert.DoesNotContain(lines, line => line.StartsWith("Hello"));
+            Assert.Contains("say \"hi\"\\|say \"hi\"\\", lines);
+            Assert.Contains("Wooden|Wooden", lines);
+            Assert.DoesNotContain(lines, line => line.StartsWith("Wooden Sword"));
+        }
+
+        [Fact]
+        public void EditsToTheFileTakeEffectAfterFiveSeconds() {
+            Assert.EndsWith("] Old text", Draw("Old text"));
+            File.AppendAllText(StrMap, "Old text|Alter Text\n");
+            Thread.Sleep(5500);
+            Assert.EndsWith("] Alter Text", Draw("Old text"));
         }
 
         [Fact]
