@@ -239,7 +239,7 @@ namespace UnityEngineGUIPatch {
                                         txt = txt.Replace(vk, DicMap[v]);
                                     } else {
                                         txt = txt.Replace(vk, v);
-                                        AddNewStr(k);
+                                        AddNewStr(v);
                                     }
                                 }
 
@@ -301,6 +301,7 @@ namespace UnityEngineGUIPatch {
             // is written as an empty suggestion after the separator.
             var value = p.StandardOutput.ReadLine();
             p.WaitForExit();
+            p.Dispose();
             return value;
         }
 
