@@ -23,7 +23,7 @@ namespace UnityEngineGUIPatch {
 
         private static readonly Regex RegEnglish = new Regex(@"[a-zA-Z]+");
         private static readonly Dictionary<string, Regex> RegexsMap = new Dictionary<string, Regex>();
-        private static object _candaraFont;
+        private static object _arialFont;
 
         private static DateTime _lastClear = DateTime.Now;
 
@@ -33,7 +33,7 @@ namespace UnityEngineGUIPatch {
         public static bool DoRegex;
         private static readonly List<string> NewStr = new List<string>();
 
-        private static readonly List<object> OnSetItem = new List<object>();
+        private static readonly List<object> StyledObjects = new List<object>();
 
         public static string Path;
 
@@ -70,7 +70,7 @@ namespace UnityEngineGUIPatch {
                 }
             }
 
-            if (_candaraFont == null && obj != null) {
+            if (_arialFont == null && obj != null) {
                 var pp = obj.GetType().GetProperty("font");
                 foreach (var method in obj.GetType().Assembly.GetType("UnityEngine.Resources").GetMethods()) {
                     if (method.Name != "FindObjectsOfTypeAll") {
@@ -87,7 +87,7 @@ namespace UnityEngineGUIPatch {
                             continue;
                         }
 
-                        _candaraFont = obj2;
+                        _arialFont = obj2;
                         break;
                     }
                 }
@@ -95,10 +95,10 @@ namespace UnityEngineGUIPatch {
 
             // Each object gets the font once. The list keeps every styled object for the life of
             // the process.
-            if (obj != null && !OnSetItem.Contains(obj) && _candaraFont != null) {
-                OnSetItem.Add(obj);
+            if (obj != null && !StyledObjects.Contains(obj) && _arialFont != null) {
+                StyledObjects.Add(obj);
 
-                obj.GetType().GetProperty("font").SetValue(obj, _candaraFont, null);
+                obj.GetType().GetProperty("font").SetValue(obj, _arialFont, null);
             }
 
             if ((DateTime.Now - _lastRead).TotalSeconds > 5 && File.Exists(Path)) {
@@ -150,7 +150,7 @@ namespace UnityEngineGUIPatch {
 
             if (txt == "Exit Game") {
                 return (txt + "[" + CacheItemMap.Count + "][" + DicMap.Count + "][" + RegDicMap.Count + "][" +
-                        OnSetItem.Count + "][" + NewStr.Count + "]");
+                        StyledObjects.Count + "][" + NewStr.Count + "]");
             }
 
             if (DicMap.ContainsKey(txt))
