@@ -57,7 +57,7 @@ namespace UnityEngineGUIPatch {
             }
         }
 
-        public static string DoInjection(string txt, object obj) {
+        public static string DoInjection(string txt, object style) {
             var sourceText = txt;
             if (string.IsNullOrEmpty(txt)) {
                 return txt;
@@ -70,24 +70,24 @@ namespace UnityEngineGUIPatch {
                 }
             }
 
-            if (_arialFont == null && obj != null) {
-                var pp = obj.GetType().GetProperty("font");
-                foreach (var method in obj.GetType().Assembly.GetType("UnityEngine.Resources").GetMethods()) {
+            if (_arialFont == null && style != null) {
+                var fontProperty = style.GetType().GetProperty("font");
+                foreach (var method in style.GetType().Assembly.GetType("UnityEngine.Resources").GetMethods()) {
                     if (method.Name != "FindObjectsOfTypeAll") {
                         continue;
                     }
 
-                    var ls = method.Invoke(null, new object[] { pp.PropertyType }) as System.Collections.IEnumerable;
+                    var objects = method.Invoke(null, new object[] { fontProperty.PropertyType }) as System.Collections.IEnumerable;
 
-                    foreach (var obj2 in ls) {
+                    foreach (var font in objects) {
                         // Only the first loaded font whose name contains "Arial" is taken,
                         // compared ordinally. If none is found, the lookup runs again on the next
                         // call.
-                        if (obj2.ToString().IndexOf("Arial", StringComparison.Ordinal) < 0) {
+                        if (font.ToString().IndexOf("Arial", StringComparison.Ordinal) < 0) {
                             continue;
                         }
 
-                        _arialFont = obj2;
+                        _arialFont = font;
                         break;
                     }
                 }
@@ -95,10 +95,10 @@ namespace UnityEngineGUIPatch {
 
             // Each object gets the font once. The list keeps every styled object for the life of
             // the process.
-            if (obj != null && !StyledObjects.Contains(obj) && _arialFont != null) {
-                StyledObjects.Add(obj);
+            if (style != null && !StyledObjects.Contains(style) && _arialFont != null) {
+                StyledObjects.Add(style);
 
-                obj.GetType().GetProperty("font").SetValue(obj, _arialFont, null);
+                style.GetType().GetProperty("font").SetValue(style, _arialFont, null);
             }
 
             if ((DateTime.Now - _lastRead).TotalSeconds > 5 && File.Exists(Path)) {
@@ -116,24 +116,24 @@ namespace UnityEngineGUIPatch {
 
                         // Lines whose text contains '|' beyond the single separator are skipped,
                         // so neither side of an entry can hold a '|'.
-                        var ss = str.Split('|');
-                        if (ss.Length != 2) {
+                        var parts = str.Split('|');
+                        if (parts.Length != 2) {
                             continue;
                         }
 
                         // A key containing "(?" is a pattern rule, typically one with a named
                         // group such as (?<key>...). Such rules never go into the exact-entry map.
-                        if (ss[0].IndexOf("(?", StringComparison.Ordinal) >= 0) {
-                            RegDicMap[ss[0]] = ss[1];
+                        if (parts[0].IndexOf("(?", StringComparison.Ordinal) >= 0) {
+                            RegDicMap[parts[0]] = parts[1];
                             continue;
                         }
 
-                        DicMap[ss[0]] = ss[1];
+                        DicMap[parts[0]] = parts[1];
 
                         // Keys from the file count as already seen, so AddNewStr will not append
                         // them to the file a second time.
-                        if (!NewStr.Contains(ss[0])) {
-                            NewStr.Add(ss[0]);
+                        if (!NewStr.Contains(parts[0])) {
+                            NewStr.Add(parts[0]);
                         }
                     }
                 }
@@ -178,13 +178,13 @@ namespace UnityEngineGUIPatch {
             }
 
             if (DoRegex) {
-                foreach (var match in RegDicMap) {
+                foreach (var rule in RegDicMap) {
                     Regex regex;
-                    if (RegexsMap.ContainsKey(match.Key)) {
-                        regex = RegexsMap[match.Key];
+                    if (RegexsMap.ContainsKey(rule.Key)) {
+                        regex = RegexsMap[rule.Key];
                     } else {
-                        regex = new Regex(match.Key);
-                        RegexsMap.Add(match.Key, regex);
+                        regex = new Regex(rule.Key);
+                        RegexsMap.Add(rule.Key, regex);
                     }
 
                     var m = regex.Match(txt);
@@ -196,8 +196,8 @@ namespace UnityEngineGUIPatch {
                         continue;
                     }
 
-                    string obk;
-                    switch (match.Value) {
+                    string result;
+                    switch (rule.Value) {
                     // A "pass" rule returns the text untouched, and only when the key group spans
                     // the whole text.
                     case "pass":
@@ -205,7 +205,7 @@ namespace UnityEngineGUIPatch {
                             continue;
                         }
 
-                        obk = txt;
+                        result = txt;
                         break;
                     // A "key" rule swaps each known key in place and carries on to later rules. An
                     // unknown key empties sourceText, so the result is cached under "" and the
@@ -221,15 +221,15 @@ namespace UnityEngineGUIPatch {
 
                         continue;
                     default:
-                        if (match.Value.IndexOf("key", StringComparison.Ordinal) >= 0) {
+                        if (rule.Value.IndexOf("key", StringComparison.Ordinal) >= 0) {
                             if (DicMap.ContainsKey(k)) {
                                 // The template's "key" and its "value1"..."value5" placeholders
                                 // are filled in order. The loop stops at the first placeholder
                                 // that is absent.
-                                txt = match.Value.Replace("key", DicMap[k]);
+                                txt = rule.Value.Replace("key", DicMap[k]);
                                 for (var i = 1; i <= 5; i++) {
                                     var vk = "value" + i;
-                                    if (match.Value.IndexOf(vk, StringComparison.Ordinal) < 0) {
+                                    if (rule.Value.IndexOf(vk, StringComparison.Ordinal) < 0) {
                                         break;
                                     }
 
@@ -243,22 +243,22 @@ namespace UnityEngineGUIPatch {
                                     }
                                 }
 
-                                obk = txt;
+                                result = txt;
                             } else {
                                 AddNewStr(k);
-                                obk = txt;
+                                result = txt;
                             }
                         } else {
                             // Without a "key" placeholder, the rule value replaces the matched key
                             // text, and matching goes on with later rules.
-                            txt = txt.Replace(k, match.Value);
+                            txt = txt.Replace(k, rule.Value);
                             continue;
                         }
 
                         break;
                     }
 
-                    return obk;
+                    return result;
                 }
             }
 
