@@ -268,9 +268,9 @@ namespace UnityEngineGUIPatch {
                     AddNewStr(txt);
                 }
 
-                var item = new CacheItem { Key = sourceText, Value = txt, LastActiveTime = DateTime.Now };
                 // Each result is cached under the text as it was before any rule rewrote it.
-                CacheItemMap[sourceText] = item;
+                CacheItemMap[sourceText] =
+                    new CacheItem { Key = sourceText, Value = txt, LastActiveTime = DateTime.Now };
             } catch {
             }
 
