@@ -77,9 +77,10 @@ namespace UnityEngineGUIPatch {
                         continue;
                     }
 
-                    var objects = method.Invoke(null, new object[] { fontProperty.PropertyType }) as System.Collections.IEnumerable;
+                    var fonts = method.Invoke(null, new object[] { fontProperty.PropertyType })
+                        as System.Collections.IEnumerable;
 
-                    foreach (var font in objects) {
+                    foreach (var font in fonts) {
                         // Only the first loaded font whose name contains "Arial" is taken,
                         // compared ordinally. If none is found, the lookup runs again on the next
                         // call.
