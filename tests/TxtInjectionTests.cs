@@ -12,10 +12,10 @@ namespace UnityEngineGUIPatch.Tests {
         private static readonly string StrMap;
 
         static TxtInjectionTests() {
-            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Environment.CurrentDirectory = dir;
-            File.Copy(System.IO.Path.Combine(AppContext.BaseDirectory, "TranslateApp.exe"),
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "TranslateApp.exe"),
                       Environment.CurrentDirectory + "\\TranslateApp.exe");
             StrMap = Environment.CurrentDirectory + "\\strmap.txt";
             File.WriteAllLines(StrMap, new[] {
